@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Legacy.Update;
 
-public sealed class PackageUpdaterTests : IDisposable
+public sealed partial class PackageUpdaterTests : IDisposable
 {
     readonly string root = Directory.CreateTempSubdirectory("legacy-").FullName;
     readonly string client;
