@@ -26,7 +26,7 @@ internal static class GrfOverlay
         var header = new byte[HeaderSize]; file.ReadExactly(header);
         if (!header.AsSpan(0,16).SequenceEqual("Master of Magic\0"u8) || BitConverter.ToUInt32(header,42)!=0x200)
             throw new InvalidDataException("Legacy.grf deve usar o formato GRF 2.0.");
-        long indexPosition=46+BitConverter.ToUInt32(header,30); file.Position=indexPosition;
+        long indexPosition=HeaderSize+BitConverter.ToUInt32(header,30); file.Position=indexPosition;
         using var input=new BinaryReader(file,Encoding.Latin1,true);
         var compressedSize=input.ReadInt32();var unpackedSize=input.ReadInt32();
         if(compressedSize<=0 || compressedSize>file.Length-file.Position || unpackedSize<0 || unpackedSize>134217728)throw new InvalidDataException("Índice GRF inválido.");
@@ -38,7 +38,7 @@ internal static class GrfOverlay
          int start=(int)reader.BaseStream.Position;int end=Array.IndexOf(index,(byte)0,start);if(end<=start||end-start>1024)throw new InvalidDataException("Nome inválido no índice GRF.");
          string name=Latin1.GetString(index,start,end-start);reader.BaseStream.Position=end+1;
          var entry=new Entry(name,reader.ReadInt32(),reader.ReadInt32(),reader.ReadInt32(),reader.ReadByte(),reader.ReadUInt32());
-         if((entry.Flags&1)!=0 && (entry.Size<0||entry.Aligned<entry.Size||entry.Expanded<0||(long)(46UL+entry.Offset)+entry.Aligned>indexPosition))throw new InvalidDataException("Entrada GRF fora dos limites do arquivo.");
+         if((entry.Flags&1)!=0 && (entry.Size<0||entry.Aligned<entry.Size||entry.Expanded<0||(long)HeaderSize+entry.Offset+entry.Aligned>indexPosition))throw new InvalidDataException("Entrada GRF fora dos limites do arquivo.");
          entries[Key(name)]=entry;
         }
         return(header,entries);
@@ -66,12 +66,12 @@ internal static class GrfOverlay
 
     private static void Transfer(FileStream source,FileStream target,Entry entry,byte[] buffer,CancellationToken cancellation)
     {
-        source.Position=46+entry.Offset;var left=entry.Aligned;
+        source.Position=HeaderSize+entry.Offset;var left=entry.Aligned;
         while(left>0){cancellation.ThrowIfCancellationRequested();int n=Math.Min(left,buffer.Length);source.ReadExactly(buffer.AsSpan(0,n));target.Write(buffer,0,n);left-=n;}
     }
     private static void WriteIndex(FileStream output,byte[] header,IEnumerable<Entry> entries)
     {
-        uint indexPosition=checked((uint)(output.Position-46));
+        uint indexPosition=checked((uint)(output.Position-HeaderSize));
         using var raw=new MemoryStream();using(var writer=new BinaryWriter(raw,Latin1)){int count=0;foreach(var entry in entries){writer.Write(Latin1.GetBytes(entry.Name));writer.Write((byte)0);writer.Write(entry.Size);writer.Write(entry.Aligned);writer.Write(entry.Expanded);writer.Write(entry.Flags);writer.Write(entry.Offset);count++;}
          using var packed=new MemoryStream();using(var deflate=new ZLibStream(packed,CompressionLevel.Optimal,true)){raw.Position=0;raw.CopyTo(deflate);}
          using var index=new BinaryWriter(output,Latin1,true);index.Write(checked((int)packed.Length));index.Write(checked((int)raw.Length));packed.WriteTo(output);
@@ -84,9 +84,9 @@ internal static class GrfOverlay
         using var second=File.OpenRead(package);var replacements=Read(second);if(replacements.Entries.Count==0||replacements.Entries.Values.Any(e=>e.Flags!=1))throw new InvalidDataException("O pacote deve conter entradas GRF 2.0 compactadas e sem criptografia interna.");
         using var output=new FileStream(outputPath,FileMode.CreateNew,FileAccess.ReadWrite);
         // 46-byte copy-through header, then one streaming sequential file block copy.
-        first.Position=0;var buffer=new byte[128*1024];var block=46+(long)BitConverter.ToUInt32(header,30);
+        first.Position=0;var buffer=new byte[128*1024];var block=HeaderSize+(long)BitConverter.ToUInt32(header,30);
         while(first.Position<block){cancellation.ThrowIfCancellationRequested();int n=checked((int)Math.Min(buffer.Length,block-first.Position));first.ReadExactly(buffer.AsSpan(0,n));output.Write(buffer,0,n);}
-        foreach(var entry in replacements.Entries.Values){selected[Key(entry.Name)]=entry with{Offset=checked((uint)(output.Position-46))};Transfer(second,output,entry,buffer,cancellation);}
+        foreach(var entry in replacements.Entries.Values){selected[Key(entry.Name)]=entry with{Offset=checked((uint)(output.Position-HeaderSize))};Transfer(second,output,entry,buffer,cancellation);}
         WriteIndex(output,header,selected.Values);
         output.Position=0;if(Read(output).Entries.Count!=selected.Count)throw new InvalidDataException("O índice do Legacy.grf atualizado não confere.");
     }
@@ -103,13 +103,13 @@ internal static class GrfOverlay
             }
         if(changed.Count==0)throw new InvalidDataException("Nenhuma entrada nova ou alterada.");
         using var output=new FileStream(outputPath,FileMode.CreateNew,FileAccess.ReadWrite);output.Write(header);
-        var files=new List<Entry>();foreach(var entry in changed){files.Add(entry with{Offset=checked((uint)(output.Position-46))});Transfer(after,output,entry,right,default);}
+        var files=new List<Entry>();foreach(var entry in changed){files.Add(entry with{Offset=checked((uint)(output.Position-HeaderSize))});Transfer(after,output,entry,right,default);}
         WriteIndex(output,header,files);
     }
     private static bool Same(FileStream a,Entry left,FileStream b,Entry right,byte[] first,byte[] second)
     {
         if(left.Size!=right.Size||left.Expanded!=right.Expanded||left.Flags!=right.Flags)return false;
-        a.Position=46+left.Offset;b.Position=46+right.Offset;
+        a.Position=HeaderSize+left.Offset;b.Position=HeaderSize+right.Offset;
         for(int remaining=left.Size;remaining>0;){int n=Math.Min(remaining,first.Length);a.ReadExactly(first.AsSpan(0,n));b.ReadExactly(second.AsSpan(0,n));if(!first.AsSpan(0,n).SequenceEqual(second.AsSpan(0,n)))return false;remaining-=n;}
         return true;
     }
