@@ -47,10 +47,10 @@ internal static class GrfOverlay
     private static string Key(string name)=>string.Create(name.Length,name,(buffer,source)=>{for(int i=0;i<source.Length;i++)buffer[i]=source[i] is >='A' and <='Z' ? (char)(source[i]+32) : source[i];});
     public static string[] LooseOverrides(string directory,string package)
     {
-        using var file=File.OpenRead(package);var selected=Read(file).Entries;var root=Path.GetFullPath(directory);
+        using var file=File.OpenRead(package);var entries=Read(file).Entries;var root=Path.GetFullPath(directory);
         if(!Path.EndsInDirectorySeparator(root))root+=Path.DirectorySeparatorChar;
         var prefix=Path.Combine(root,"data")+Path.DirectorySeparatorChar;Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);var korean=Encoding.GetEncoding(949);var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach(var entry in selected.Values)
+        foreach(var entry in entries.Values)
         foreach(var name in new[]{entry.Name,korean.GetString(Latin1.GetBytes(entry.Name))})
         {
             var relative=name.Replace('\\',Path.DirectorySeparatorChar);
@@ -80,15 +80,15 @@ internal static class GrfOverlay
     }
     public static void Merge(string path,string package,string outputPath,CancellationToken cancellation)
     {
-        using var first=File.OpenRead(path);var (header,selected)=Read(first);
+        using var first=File.OpenRead(path);var (header,entries)=Read(first);
         using var second=File.OpenRead(package);var replacements=Read(second);if(replacements.Entries.Count==0||replacements.Entries.Values.Any(e=>e.Flags!=1))throw new InvalidDataException("O pacote deve conter entradas GRF 2.0 compactadas e sem criptografia interna.");
         using var output=new FileStream(outputPath,FileMode.CreateNew,FileAccess.ReadWrite);
         // 46-byte copy-through header, then one streaming sequential file block copy.
         first.Position=0;var buffer=new byte[128*1024];var block=HeaderSize+(long)BitConverter.ToUInt32(header,30);
         while(first.Position<block){cancellation.ThrowIfCancellationRequested();int n=checked((int)Math.Min(buffer.Length,block-first.Position));first.ReadExactly(buffer.AsSpan(0,n));output.Write(buffer,0,n);}
-        foreach(var entry in replacements.Entries.Values){selected[Key(entry.Name)]=entry with{Offset=checked((uint)(output.Position-HeaderSize))};Transfer(second,output,entry,buffer,cancellation);}
-        WriteIndex(output,header,selected.Values);
-        output.Position=0;if(Read(output).Entries.Count!=selected.Count)throw new InvalidDataException("O índice do Legacy.grf atualizado não confere.");
+        foreach(var entry in replacements.Entries.Values){entries[Key(entry.Name)]=entry with{Offset=checked((uint)(output.Position-HeaderSize))};Transfer(second,output,entry,buffer,cancellation);}
+        WriteIndex(output,header,entries.Values);
+        output.Position=0;if(Read(output).Entries.Count!=entries.Count)throw new InvalidDataException("O índice do Legacy.grf atualizado não confere.");
     }
 
     public static void CreateDelta(string baseline,string current,string outputPath)
