@@ -83,10 +83,9 @@ public partial class MainWindow : System.Windows.Window
                 throw new FileNotFoundException("Legacy.exe não foi encontrado na pasta configurada.");
             VerifyClientConfiguration(directory);
 
-            Release release;
-            release = await updater.ReadReleaseAsync(Release.Https(config.ManifestUrl), publicKey, cancellation.Token);
+            var release = await updater.ReadReleaseAsync(Release.Https(config.ManifestUrl), publicKey, cancellation.Token);
             StatusText.Text = "Verificando o Legacy.grf instalado…";
-            var package = System.IO.Path.Combine(directory, "Legacy.grf");
+            var package = System.IO.Path.Combine(directory, Release.PackageName);
             Progress.IsIndeterminate = false;
             var verificationProgress = new Progress<double>(value =>
             {
@@ -157,7 +156,7 @@ public partial class MainWindow : System.Windows.Window
             {
                 var parts = line.Split('=', 2, StringSplitOptions.TrimEntries);
                 return parts.Length == 2 && int.TryParse(parts[0], out _)
-                    && parts[1].Equals("Legacy.grf", StringComparison.OrdinalIgnoreCase);
+                    && parts[1].Equals(Release.PackageName, StringComparison.OrdinalIgnoreCase);
             }))
         {
             throw new InvalidDataException("A migração do cliente ainda precisa configurar o Legacy.grf no DATA.INI.");
