@@ -42,7 +42,7 @@ sealed class PackageUpdater(HttpClient http)
     public async Task<bool> MatchesAsync(string path, Release release,
         CancellationToken cancellation, IProgress<double>? progress = null)
     {
-        var matched = false;
+        bool matched;
         if (release.Overlay)
         {
             // Um patch incremental não tem hash do arquivo final. O recibo vincula o
